@@ -28,6 +28,9 @@ namespace Massage
 			this.bleManager = bleManager;
 			// Init runs before NewMainPage is built, which receives the same manager.
 			this.bleManager.Init ();
+			rc = bleManager.CreateConsole ();
+			rc.OnEnable ();
+			Schedule.Start (rc.OnUpdate, null, 0.1f);
 
 			// Set before any page exists so static ShowAlert and ShowConfirm can reach MainPage.
 			instance = this;

@@ -94,7 +94,7 @@ namespace Massage
 				deviceList.SetScanVisible (false);
 			}
 
-			string[] titles = {Resources.Device_Connected,Resources.Device_NotConnected};
+			string[] titles = {Resx.Resources.Device_Connected,Resx.Resources.Device_NotConnected};
 
 			foreach (MassageDevice d in this.ItemsSource) {
 				List<MassageDevice> group = null;
@@ -200,8 +200,8 @@ namespace Massage
 				InputTransparent=true,
 				IsVisible=false
 			};
-			// Resources.Device_Battery is the binding string format applied to the Battery value.
-			battery.SetBinding (Label.TextProperty, new Binding ("Battery", BindingMode.OneWay, null, null, Resources.Device_Battery, device));
+			// Resx.Resources.Device_Battery is the binding string format applied to the Battery value.
+			battery.SetBinding (Label.TextProperty, new Binding ("Battery", BindingMode.OneWay, null, null, Resx.Resources.Device_Battery, device));
 			// Battery is shown only while the device is connected, tracking IsConnected live.
 			battery.SetBinding (Label.IsVisibleProperty, new Binding ("IsConnected", BindingMode.OneWay, null, null, null, device));
 			battery.TextColor = Color.Silver;
@@ -338,9 +338,9 @@ namespace Massage
 					if (!App.instance.isActive) {return;}
 					UserDialogs.Instance.Confirm (new ConfirmConfig () {
 						Title=string.Empty,
-						Message = Resources.Device_Disconnect,
-						OkText = Resources.Main_Confirm,
-						CancelText = Resources.Device_Cancel,
+						Message = Resx.Resources.Device_Disconnect,
+						OkText = Resx.Resources.Main_Confirm,
+						CancelText = Resx.Resources.Device_Cancel,
 						OnAction=(c)=>{
 							// Only the confirm button passes the device on; cancel does nothing.
 							if(c){
@@ -418,7 +418,7 @@ namespace Massage
 			var isConnect = (bool)value;
 			// The text names the action available: connected shows Device_Off, disconnected shows
 			// Device_On.
-			return isConnect?Resources.Device_Off:Resources.Device_On;
+			return isConnect?Resx.Resources.Device_Off:Resx.Resources.Device_On;
 		}
 		
 		public object ConvertBack (object value, Type targetType, object parameter, CultureInfo culture)
@@ -438,9 +438,9 @@ namespace Massage
 			// Value must be a BLEDeviceState; other types throw on the cast.
 			var status = (BLEDeviceState)value;
 			if (status == BLEDeviceState.NotConnected) {
-				return Resources.Device_NotConnect;
+				return Resx.Resources.Device_NotConnect;
 			} else if (status == BLEDeviceState.Connecting) {
-				return Resources.Device_Connecting;
+				return Resx.Resources.Device_Connecting;
 			} else if (status == BLEDeviceState.Connected) {
 				// Connected and Lost show no text, as does any state not listed.
 				return string.Empty;

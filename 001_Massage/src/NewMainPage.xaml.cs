@@ -26,6 +26,7 @@ namespace Massage
         private ReconnectDeviceInfo currReconnect = null;
         private bool isShow = false;
         public static bool BLEalreayActive = false;
+        public static NewMainPage instance;
 
         private string[] htmls = new string[]{
             Xamarin.Forms.Device.OnPlatform("html/auto.html", "auto.html", string.Empty),
@@ -207,22 +208,22 @@ namespace Massage
             lang.OnLanguageChanged();
             feedback.OnLanguageChanged();
 
-            Device.Text = Resources.Main_Connect;
-            FAQ.Text = Resources.Main_FAQ;
-            Feedback.Text = Resources.Main_Feedback;
-            About.Text = Resources.Main_About;
-            Lang.Text = Resources.Main_Language;
-            ModeButton.Text = Resources.Main_Mode;
-            TimeText.Text = Resources.Main_Time;
-            LevelText.Text = Resources.Main_Level;
-            mode0.Text = Resources.Main_Mode0;
-            mode1.Text = Resources.Main_Mode1;
-            mode2.Text = Resources.Main_Mode2;
-            mode3.Text = Resources.Main_Mode3;
-            mode4.Text = Resources.Main_Mode4;
-            mode5.Text = Resources.Main_Mode5;
-            mode6.Text = Resources.Main_Mode6;
-            ReconnectResult.Text = Resources.Main_ConnectSuccess;
+            Device.Text = Resx.Resources.Main_Connect;
+            FAQ.Text = Resx.Resources.Main_FAQ;
+            Feedback.Text = Resx.Resources.Main_Feedback;
+            About.Text = Resx.Resources.Main_About;
+            Lang.Text = Resx.Resources.Main_Language;
+            ModeButton.Text = Resx.Resources.Main_Mode;
+            TimeText.Text = Resx.Resources.Main_Time;
+            LevelText.Text = Resx.Resources.Main_Level;
+            mode0.Text = Resx.Resources.Main_Mode0;
+            mode1.Text = Resx.Resources.Main_Mode1;
+            mode2.Text = Resx.Resources.Main_Mode2;
+            mode3.Text = Resx.Resources.Main_Mode3;
+            mode4.Text = Resx.Resources.Main_Mode4;
+            mode5.Text = Resx.Resources.Main_Mode5;
+            mode6.Text = Resx.Resources.Main_Mode6;
+            ReconnectResult.Text = Resx.Resources.Main_ConnectSuccess;
         }
 
         private void OnBLEConnect(BLE.BLEManager<MassageDevice> manager, BLEDeviceBase device, BLEDeviceError err)
@@ -309,7 +310,7 @@ namespace Massage
                     ReconnectSuccess.IsVisible = false;
                     ReconnectResult.IsVisible = false;
                     SendActivity.IsVisible = true;
-                    SendActivityLabel.Text = Resources.Main_Reconnecting;
+                    SendActivityLabel.Text = Resx.Resources.Main_Reconnecting;
                 });
                 // doReconnect repeats every second for as long as it returns true; the 30 second
                 // endTime in info is what finally ends the loop when no other branch does.
@@ -324,7 +325,7 @@ namespace Massage
                 SendActivity.IsVisible = false;
                 ReconnectSuccess.IsVisible = true;
                 ReconnectResult.IsVisible = true;
-                ReconnectResult.Text = Resources.Main_ConnectSuccess;
+                ReconnectResult.Text = Resx.Resources.Main_ConnectSuccess;
                 ReconnectSuccess.FadeTo(1);
                 ReconnectResult.FadeTo(1);
             });
@@ -399,10 +400,10 @@ namespace Massage
                         isShow = true;
                         UserDialogs.Instance.Confirm(new ConfirmConfig()
                         {
-                            Title = Resources.Device_Timeout,
-                            Message = Resources.Device_Check,
-                            OkText = Resources.Device_Reconnect,
-                            CancelText = Resources.Device_Cancel,
+                            Title = Resx.Resources.Device_Timeout,
+                            Message = Resx.Resources.Device_Check,
+                            OkText = Resx.Resources.Device_Reconnect,
+                            CancelText = Resx.Resources.Device_Cancel,
                             OnAction = delegate (bool c)
                             {
                                 if (c)
@@ -436,9 +437,9 @@ namespace Massage
                         return;
                     UserDialogs.Instance.Confirm(new ConfirmConfig()
                     {
-                        Message = Resources.Device_EnableBT,
-                        OkText = Resources.Main_Confirm,
-                        CancelText = Resources.Device_Denial,
+                        Message = Resx.Resources.Device_EnableBT,
+                        OkText = Resx.Resources.Main_Confirm,
+                        CancelText = Resx.Resources.Device_Denial,
                         OnAction = App.OnAction
                     });
                 };

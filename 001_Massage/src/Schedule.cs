@@ -72,7 +72,7 @@ namespace Massage {
 			return true;
 		}
 
-		public static ScheduleObject Start(TimeFunc func,object data,float interval,int count) {
+		public static ScheduleObject Start(TimeFunc func,object data,float interval = 0,int count = 0) {
 			var obj = new ScheduleObject ();
 			obj.function = func;
 			obj.data = data;

@@ -8,7 +8,10 @@ namespace Massage.BLE
         Unknown = -1,
         None = 0,
         TimeOut,
-        BTDisable
+        BTDisable,
+        Success = None,
+        Successed = None,
+        Unknow = Unknown
     }
 
     /// <summary>
@@ -19,7 +22,11 @@ namespace Massage.BLE
         Ready = 0,
         Connecting,
         Connected,
-        Lost
+        Lost,
+        Disconnecting,
+        Unknown,
+        NotConnected = Ready,
+        Unconnected = Ready
     }
 
     /// <summary>

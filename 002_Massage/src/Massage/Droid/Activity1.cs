@@ -26,6 +26,15 @@ using Xamarin.Forms.Platform.Android;
 using Massage.ViewModel;
 using Massage.BLE;
 
+[assembly: Dependency(typeof(Massage.Droid.SaveAndLoad))]
+[assembly: Dependency(typeof(Massage.Droid.FileLoader_Android))]
+[assembly: Dependency(typeof(Massage.Droid.BaseUrl_Android))]
+[assembly: Dependency(typeof(Massage.Droid.EmailSender))]
+[assembly: Dependency(typeof(Massage.Droid.AndroidDisplaySettings))]
+[assembly: ExportRenderer(typeof(Xamarin.Forms.WebView), typeof(Massage.Droid.TransparentWebViewRenderer))]
+[assembly: ExportRenderer(typeof(Xamarin.Forms.Button), typeof(Massage.Droid.MyButtonRenderer))]
+[assembly: ExportRenderer(typeof(MyLabel), typeof(Massage.Droid.MyLabelRenderer))]
+
 namespace Massage.Droid
 {
     public class MyLabelRenderer : LabelRenderer
@@ -302,7 +311,7 @@ namespace Massage.Droid
         {
             if ((int)Android.OS.Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.Lollipop)
             {
-
+                Window.SetStatusBarColor(color.ToAndroid());
             }
         }
 

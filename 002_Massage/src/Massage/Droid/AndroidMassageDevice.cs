@@ -83,6 +83,18 @@ namespace Massage.Droid
         private static string betteryServiceUUID = "00002a19-0000-1000-8000-00805f9b34fb";
         private static string massageUUID = "0000fff6-0000-1000-8000-00805f9b34fb";
 
+        public AndroidMassageDevice(MainActivity manager, BluetoothDevice device, int rssi, byte[] scanRecord, Context context, AndroidBleManager bleManager)
+        {
+            this.manager = manager;
+            this.device = device;
+            this.context = context;
+            this.bleManager = bleManager;
+            DeviceName = device.Name;
+            DeviceAddress = device.Address;
+            RSSI = rssi;
+            gattCallback = new GattCallback(this);
+        }
+
         private Thread updateThread;
         private BluetoothGattCharacteristic batteryCharacteristic = null;
         private BluetoothGattCharacteristic massageCharacteristic = null;
@@ -397,7 +409,7 @@ namespace Massage.Droid
 
                 // If the descriptor is missing, isSuccess stays false, the item is never removed,
                 // and it blocks both queues.
-                BluetoothGattDescriptor descriptor = item.characteristic.GetDescriptor(UUID.FromString(item.uuid));
+                BluetoothGattDescriptor descriptor = item.characteristic.GetDescriptor(Java.Util.UUID.FromString(item.uuid));
                 if (descriptor != null)
                 {
                     // The sleeps give the stack time between calls; they run on whichever thread
@@ -430,7 +442,7 @@ namespace Massage.Droid
 
         private void ReadDescriptor(BluetoothGattCharacteristic c, string uuid)
         {
-            BluetoothGattDescriptor descriptor = c.GetDescriptor(UUID.FromString(uuid));
+            BluetoothGattDescriptor descriptor = c.GetDescriptor(Java.Util.UUID.FromString(uuid));
             bool isSuccess = false;
             if (descriptor != null)
             {
@@ -457,7 +469,7 @@ namespace Massage.Droid
 
         private void WriteDescriptor(BluetoothGattCharacteristic c, string uuid, IList<byte> data)
         {
-            BluetoothGattDescriptor descriptor = c.GetDescriptor(UUID.FromString(uuid));
+            BluetoothGattDescriptor descriptor = c.GetDescriptor(Java.Util.UUID.FromString(uuid));
             if (descriptor != null && null != this.gatt)
             {
                 Thread.Sleep(200);

@@ -9,6 +9,8 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Massage.ImageButton), typeof(Massage.Droid.ImageButtonRenderer))]
+
 namespace Massage.Droid
 {
   /// <summary>

@@ -9,6 +9,8 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Massage.ListPicker), typeof(Massage.Droid.ListPickerRenderer))]
+
 namespace Massage.Droid
 {
   /// <summary>

@@ -1,0 +1,22 @@
+// The launcher: starts the app's launcher activity on the Android host's stand-in, then reads one
+// command a line from standard input (see README.md) until "quit" or the end of the input.
+using System;
+using System.Reflection;
+using AndroidHost;
+
+static class Program
+{
+    static int Main()
+    {
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+        Host.Launch(Assembly.Load("Massage.Droid"));
+        string line;
+        while ((line = Console.ReadLine()) != null && line.Trim() != "quit") {
+            if (line.Trim().Length == 0) continue;
+            Console.WriteLine("> " + line.Trim());
+            try { Host.Execute(line); }
+            catch (Exception e) { Console.WriteLine("error: " + (e.InnerException ?? e).Message); }
+        }
+        return Host.Crashes.Count == 0 ? 0 : 1;
+    }
+}
