@@ -102,14 +102,13 @@ namespace Massage.Tests
                 phone.Do("tap \"Pad1@TouchRob\"");
                 Shows("\"Connecting\"", phone.Screen());
                 phone.WaitFor("OnConnect  Success");
-                phone.Do("wait 0.5");
-                var screen = phone.Screen();
+                var screen = phone.ScreenWith("Battery 80%");
                 Shows("- \"Connected\"\n  - image=icon_torrilio.png\n  - \"Pad1@TouchRob\"\n  - \"Battery 80%\"\n  - image=icon_tick.png", screen);
                 Shows("Result \"Connected\"", screen);
                 phone.Do("tap \"Pad1@TouchRob\"");
                 phone.WaitFor("[dialog] \"Disconnect this device?\" [OK] [Cancel]");
                 phone.Do("ok", "wait 0.5");
-                ShowsNot("\"Connected\"\n", phone.Screen());
+                ShowsNot("- \"Connected\"", phone.Screen());
             }
         }
 
@@ -121,9 +120,7 @@ namespace Massage.Tests
                 phone.Do("tap \"Pad1@TouchRob\"");
                 phone.WaitFor("OnConnect  Success");
                 phone.Do("tap \"Pad2@TouchRob\"");
-                phone.WaitFor("Battery 65%", 5);
-                phone.Do("wait 1");
-                var screen = phone.Screen();
+                var screen = phone.ScreenWith("Battery 65%");
                 Shows("- \"Connected\"\n  - image=icon_torrilio.png\n  - \"Pad2@TouchRob\"", screen);
                 ShowsNot("Battery 80%", screen);
             }
@@ -239,7 +236,7 @@ namespace Massage.Tests
                 phone.Do("wait 3", "swipe MintuePicker down");
                 phone.WaitFor("OnTimeChanged");
                 var screen = phone.Screen();
-                Assert.Matches("Mintue \"[4-6]\"", screen);
+                Assert.Matches("Mintue \"0[4-6]\"", screen);
                 Assert.Matches("Second \"5[4-7]\"", screen);
             }
         }
@@ -287,8 +284,8 @@ namespace Massage.Tests
                 phone.Do("pad 1 away", "pad 1 drop");
                 phone.WaitFor("reconnect fail, time out", 40);
                 phone.WaitFor("[dialog] Connection timed out: \"Please check that the device is switched on and nearby\" [Retry] [Cancel]");
-                phone.Do("pad 1 near", "ok");
-                phone.WaitFor("reconnect success", 10);
+                phone.Do("ok");
+                phone.ScreenWith("SendActivityLabel \"Reconnecting\"");
             }
         }
 

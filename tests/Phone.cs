@@ -17,6 +17,7 @@ namespace Massage.Tests
     public sealed class Phone : IDisposable
     {
         readonly Process process;
+        readonly StreamWriter input;
         readonly StringBuilder output = new StringBuilder();
         public readonly string Storage;
 
@@ -26,10 +27,12 @@ namespace Massage.Tests
             Directory.CreateDirectory(Storage);
             var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Launcher.exe")) {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
             };
             start.EnvironmentVariables["HOME"] = Storage;
             start.EnvironmentVariables["LANG"] = lang;
             process = Process.Start(start);
+            input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true };
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
@@ -43,8 +46,7 @@ namespace Massage.Tests
         {
             foreach (var c in commands) {
                 int before = count("> ");
-                process.StandardInput.WriteLine(c);
-                process.StandardInput.Flush();
+                input.WriteLine(c);
                 waitUntil(() => count("> ") > before, 120, "the launcher to take " + c);
             }
         }
@@ -54,8 +56,8 @@ namespace Massage.Tests
         {
             int from = Output.Length;
             Do("screen");
-            waitUntil(() => Output.IndexOf("== ", from) >= 0, 10, "the screen");
-            var text = Output.Substring(Output.IndexOf("== ", from));
+            waitUntil(() => Output.IndexOf("\n== ", from) >= 0, 10, "the screen");
+            var text = Output.Substring(Output.IndexOf("\n== ", from) + 1);
             int next = text.IndexOf("\n> ");
             return next < 0 ? text : text.Substring(0, next);
         }
@@ -103,8 +105,8 @@ namespace Massage.Tests
         public void Dispose()
         {
             if (!process.HasExited) {
-                process.StandardInput.WriteLine("quit");
-                process.StandardInput.Close();
+                input.WriteLine("quit");
+                input.Close();
                 if (!process.WaitForExit(5000)) process.Kill();
             }
             process.WaitForExit();

@@ -177,6 +177,17 @@ namespace Massage.Tests
         }
 
         [Fact]
+        public void AlarmComesWithTheAppInTheBackground()
+        {
+            Host.Execute("home");
+            AppInProcess.Until(() => !App.instance.isActive, 5);
+            App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(1), "Rest", "lie down", false, TimeSpan.Zero);
+            AppInProcess.Until(() => Host.Notifications.Contains("Rest: lie down"), 5);
+            Host.Execute("open");
+            AppInProcess.Until(() => App.instance.isActive, 5);
+        }
+
+        [Fact]
         public void AlarmCancelledBeforeItsTimeGivesNothing()
         {
             App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(2), "Walk", "go for a walk", false, TimeSpan.Zero);

@@ -8,7 +8,7 @@ static class Program
 {
     static int Main()
     {
-        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+        Console.InputEncoding = Console.OutputEncoding = new System.Text.UTF8Encoding(false);
         Host.Launch(Assembly.Load("Massage.Droid"));
         string line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "quit") {
