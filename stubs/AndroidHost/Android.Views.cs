@@ -19,8 +19,7 @@ namespace Android.Views
 
     public class Window
     {
-        internal Graphics.Color statusBarColor;
-        public void SetStatusBarColor(Graphics.Color color) { statusBarColor = color; Host.StatusBarColor = color; }
+        public void SetStatusBarColor(Graphics.Color color) { Host.StatusBarColor = color; }
     }
 
     public class View
