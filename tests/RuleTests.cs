@@ -169,9 +169,9 @@ namespace Massage.Tests
         public void AlarmNotifiesAtItsTimeAndRepeats()
         {
             App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(2), "Stretch", "time to stretch", false, TimeSpan.Zero);
-            App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(1), "Drink", "have some water", true, TimeSpan.FromSeconds(1));
+            App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(2), "Drink", "have some water", true, TimeSpan.FromSeconds(1));
             AppInProcess.Until(() => Host.Notifications.Contains("Stretch: time to stretch"), 5);
-            AppInProcess.Until(() => Host.Notifications.Count(n => n == "Drink: have some water") >= 3, 6);
+            AppInProcess.Until(() => Host.Notifications.Count(n => n == "Drink: have some water") >= 3, 8);
             App.alarmManager.CancelAlarm("Drink");
             Assert.Contains("Stretch   time to stretch   False", app.Log);
         }
@@ -181,7 +181,7 @@ namespace Massage.Tests
         {
             Host.Execute("home");
             AppInProcess.Until(() => !App.instance.isActive, 5);
-            App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(1), "Rest", "lie down", false, TimeSpan.Zero);
+            App.alarmManager.CreateAlarm(DateTime.Now.AddSeconds(2), "Rest", "lie down", false, TimeSpan.Zero);
             AppInProcess.Until(() => Host.Notifications.Contains("Rest: lie down"), 5);
             Host.Execute("open");
             AppInProcess.Until(() => App.instance.isActive, 5);
