@@ -62,7 +62,6 @@ namespace Android.Content
         readonly Bundle extras = new Bundle();
         internal readonly List<string> categories = new List<string>();
         internal Type Component;
-        internal ActivityFlags Flags;
 
         public Intent(string action) { Action = action; }
         public Intent(Context context, Type type) { Component = type; }
@@ -72,8 +71,8 @@ namespace Android.Content
 
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent AddCategory(string category) { categories.Add(category); return this; }
-        public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
+        public Intent AddFlags(ActivityFlags flags) { return this; }
+        public Intent SetFlags(ActivityFlags flags) { return this; }
         public Intent PutExtra(string name, bool value) { extras.values[name] = value; return this; }
         public Intent PutExtra(string name, int value) { extras.values[name] = value; return this; }
         public Intent PutExtra(string name, string value) { extras.values[name] = value; return this; }

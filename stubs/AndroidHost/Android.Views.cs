@@ -42,9 +42,7 @@ namespace Android.Views
         public bool VerticalScrollBarEnabled { get; set; }
         public bool HorizontalFadingEdgeEnabled { get; set; }
         public bool VerticalFadingEdgeEnabled { get; set; }
-        internal Graphics.Color backgroundColor;
-
-        public void SetBackgroundColor(Graphics.Color color) { backgroundColor = color; }
+        public void SetBackgroundColor(Graphics.Color color) { }
 
         internal bool HasTouchHandlers { get { return Touch != null; } }
 
@@ -67,8 +65,7 @@ namespace Android.Widget
 {
     public class TextView : Views.View
     {
-        internal bool allCaps = true;
-        public void SetAllCaps(bool allCaps) { this.allCaps = allCaps; }
+        public void SetAllCaps(bool allCaps) { }
     }
 
     public class Button : TextView { }

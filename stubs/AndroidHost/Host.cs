@@ -185,8 +185,9 @@ namespace AndroidHost
         {
             var words = split(line);
             if (words.Count == 0 || words[0].StartsWith("#")) return;
+            Looper.Invoke(Platform.Relayout);
             switch (words[0]) {
-            case "screen": Looper.Invoke(() => { Platform.Relayout(); Console.Write(Platform.Screen()); }); break;
+            case "screen": Looper.Invoke(() => Console.Write(Platform.Screen())); break;
             case "tap": Looper.Invoke(() => tap(find(words[1]))); break;
             case "drag": drag(words[1], double.Parse(words[2]), double.Parse(words[3]), 10, 60); break;
             case "swipe": drag(words[1], 0, words[2] == "up" ? -120 : 120, 2, 20); break;
@@ -204,7 +205,6 @@ namespace AndroidHost
             }
             // A user's next touch comes after the screen has answered this one.
             if (new[] { "tap", "drag", "swipe", "ok", "cancel", "back" }.Contains(words[0])) Thread.Sleep(300);
-            Looper.Invoke(Platform.Relayout);
         }
 
         static List<string> split(string line)
@@ -230,7 +230,12 @@ namespace AndroidHost
             return shown;
         }
 
-        static float density { get { return Android.Content.Res.Resources.System.DisplayMetrics.Density; } }
+        /// <summary>A finger's event on the view, at a point in Forms units, as Android gives it in pixels.</summary>
+        static void touch(Android.Views.View view, MotionEventActions action, double x, double y)
+        {
+            float density = Android.Content.Res.Resources.System.DisplayMetrics.Density;
+            view.DispatchTouchEvent(new MotionEvent(action, (float)(x * density), (float)(y * density)));
+        }
 
         static Android.Views.View touchable(Element e)
         {
@@ -245,9 +250,8 @@ namespace AndroidHost
                 var view = touchable(e);
                 var visual = e as VisualElement;
                 if (view != null) {
-                    float x = (float)(visual.Width / 2 * density), y = (float)(visual.Height / 2 * density);
-                    view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, x, y));
-                    view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, x, y));
+                    touch(view, MotionEventActions.Down, visual.Width / 2, visual.Height / 2);
+                    touch(view, MotionEventActions.Up, visual.Width / 2, visual.Height / 2);
                     return;
                 }
                 if (e is Xamarin.Forms.Button) { ((Xamarin.Forms.Button)e).SendClicked(); return; }
@@ -270,14 +274,14 @@ namespace AndroidHost
                 element = (VisualElement)e;
             }
             if (view == null && pan == null) throw new ArgumentException("nothing to drag there");
-            float x0 = (float)(element.Width / 2), y0 = (float)(element.Height / 2);
-            Looper.Invoke(() => { if (view != null) view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, x0 * density, y0 * density)); else pan.SendPanStarted(element, 1); });
+            double x0 = element.Width / 2, y0 = element.Height / 2;
+            Looper.Invoke(() => { if (view != null) touch(view, MotionEventActions.Down, x0, y0); else pan.SendPanStarted(element, 1); });
             for (int i = 1; i <= steps; i++) {
                 Thread.Sleep(stepMs);
                 double tx = dx * i / steps, ty = dy * i / steps;
-                Looper.Invoke(() => { if (view != null) view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Move, (float)((x0 + tx) * density), (float)((y0 + ty) * density))); else pan.SendPan(element, tx, ty, 1); });
+                Looper.Invoke(() => { if (view != null) touch(view, MotionEventActions.Move, x0 + tx, y0 + ty); else pan.SendPan(element, tx, ty, 1); });
             }
-            Looper.Invoke(() => { if (view != null) view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, (float)((x0 + dx) * density), (float)((y0 + dy) * density))); else pan.SendPanCompleted(element, 1); });
+            Looper.Invoke(() => { if (view != null) touch(view, MotionEventActions.Up, x0 + dx, y0 + dy); else pan.SendPanCompleted(element, 1); });
         }
 
         /// <summary>The hardware back key: closes a dialog, else goes to the page; unhandled, it finishes the activity.</summary>

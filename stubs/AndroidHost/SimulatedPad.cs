@@ -27,7 +27,6 @@ namespace AndroidHost
         public bool Working { get; private set; }
         /// <summary>Out of range: not seen by scans, connections and a live link's answers wait.</summary>
         internal bool Away { get; private set; }
-        public string LastCommand { get; private set; }
 
         SimulatedPad(int number, string name, string address, int battery)
         {
@@ -69,7 +68,6 @@ namespace AndroidHost
         {
             Console.WriteLine("[pad " + number + "] got " + command);
             lock (this) {
-                LastCommand = command;
                 if (command.StartsWith("b")) {
                     Working = true;
                     notify(onSkin ? "OK" : "DRP");
