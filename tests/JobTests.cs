@@ -284,8 +284,12 @@ namespace Massage.Tests
                 phone.Do("pad 1 away", "pad 1 drop");
                 phone.WaitFor("reconnect fail, time out", 40);
                 phone.WaitFor("[dialog] Connection timed out: \"Please check that the device is switched on and nearby\" [Retry] [Cancel]");
-                phone.Do("ok");
+                int before = phone.Output.Length;
+                phone.Do("pad 1 near", "ok");
                 phone.ScreenWith("SendActivityLabel \"Reconnecting\"");
+                phone.WaitFor("reconnect success", 20);
+                phone.WaitFor("[pad 1] got b0000\n", 5, before);
+                Shows("ReconnectResult \"Connected\"", phone.Screen());
             }
         }
 

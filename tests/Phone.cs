@@ -74,10 +74,10 @@ namespace Massage.Tests
             }
         }
 
-        /// <summary>Waits until the output holds the text, at most the given seconds.</summary>
-        public void WaitFor(string text, double seconds = 10)
+        /// <summary>Waits until the output from the given place holds the text, at most the given seconds.</summary>
+        public void WaitFor(string text, double seconds = 10, int from = 0)
         {
-            waitUntil(() => Output.Contains(text), seconds, "\"" + text + "\"");
+            waitUntil(() => Output.IndexOf(text, from, StringComparison.Ordinal) >= 0, seconds, "\"" + text + "\"");
         }
 
         public string File(string name)
@@ -111,6 +111,7 @@ namespace Massage.Tests
             }
             process.WaitForExit();
             Assert.DoesNotContain("[crash report]", Output);
+            Assert.Equal(0, process.ExitCode);
         }
     }
 }

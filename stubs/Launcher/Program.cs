@@ -6,7 +6,7 @@ using AndroidHost;
 
 static class Program
 {
-    static int Main()
+    static void Main()
     {
         Console.InputEncoding = Console.OutputEncoding = new System.Text.UTF8Encoding(false);
         Host.Launch(Assembly.Load("Massage.Droid"));
@@ -17,6 +17,8 @@ static class Program
             try { Host.Execute(line); }
             catch (Exception e) { Console.WriteLine("error: " + (e.InnerException ?? e).Message); }
         }
-        return Host.Crashes.Count == 0 ? 0 : 1;
+        // The phone's system ends the app's process, foreground threads and all; so does the launcher,
+        // from the main thread, so that the finalizers that post to that thread at the exit can.
+        Looper.Invoke(() => Environment.Exit(Host.Crashes.Count == 0 ? 0 : 1));
     }
 }

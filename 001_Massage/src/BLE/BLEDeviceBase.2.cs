@@ -24,7 +24,7 @@ namespace Massage.BLE
         Connected,
         Lost,
         Disconnecting,
-        Unknown,
+        Unknown = Ready,
         NotConnected = Ready,
         Unconnected = Ready
     }
