@@ -17,8 +17,9 @@ static class Program
             try { Host.Execute(line); }
             catch (Exception e) { Console.WriteLine("error: " + (e.InnerException ?? e).Message); }
         }
-        // The phone's system ends the app's process, foreground threads and all; so does the launcher,
-        // from the main thread, so that the finalizers that post to that thread at the exit can.
+        // The phone's system ends the app's process, foreground threads and all; so does the launcher.
+        // It exits on the main thread: Mono runs the finalizers at the exit, and those that post to the
+        // main thread would wait on its queue, up to Mono's 40 s, if that thread were paused holding it.
         Looper.Invoke(() => Environment.Exit(Host.Crashes.Count == 0 ? 0 : 1));
     }
 }
