@@ -265,10 +265,11 @@ namespace Massage.Tests
         {
             using (var phone = new Phone()) {
                 play(phone);
+                int before = phone.Output.Length;
                 phone.Do("pad 1 drop", "wait 0.5");
                 Shows("SendActivityLabel \"Reconnecting\"", phone.Screen());
                 phone.WaitFor("reconnect success", 5);
-                phone.WaitFor("[pad 1] got b0000\n", 5);
+                phone.WaitFor("[pad 1] got b0000\n", 5, before);
                 phone.Do("wait 0.5");
                 var screen = phone.Screen();
                 Shows("ReconnectResult \"Connected\"", screen);
