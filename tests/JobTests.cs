@@ -274,6 +274,12 @@ namespace Massage.Tests
                 var screen = phone.Screen();
                 Shows("ReconnectResult \"Connected\"", screen);
                 Shows("Play opacity=0", screen);
+
+                phone.Do("home", "wait 0.5");
+                before = phone.Output.Length;
+                phone.Do("pad 1 drop");
+                phone.WaitFor("reconnect success   on screen lock", 5);
+                phone.WaitFor("[pad 1] got b0000\n", 5, before);
             }
         }
 
@@ -316,7 +322,7 @@ namespace Massage.Tests
                 Shows("webview web=page \"faq_en\"", phone.Screen());
                 phone.Do("tap btn_back_normal.png", "home");
                 phone.WaitFor("OnSleep==========");
-                Shows("\"UseNewReconnectCode\":false", phone.File("setting.txt"));
+                Shows("\"UseNewReconnectCode\":true", phone.File("setting.txt"));
             }
         }
 

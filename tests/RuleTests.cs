@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using Android.Views;
 using AndroidHost;
 using Massage.BLE;
 using Xamarin.Forms;
@@ -86,14 +87,19 @@ namespace Massage.Tests
         [Fact]
         public void ScheduleRunsItsCountSkipsWhilePausedAndStops()
         {
-            int counted = 0, paused = 0, stopped = 0, untilFalse = 0;
+            int counted = 0, paused = 0, stopped = 0, untilFalse = 0, ranBeforeStop = 0;
             Schedule.Start(d => { counted++; return true; }, null, 0.05f, 3);
             var pause = Schedule.Start(d => { paused++; return true; }, null, 0.05f, 0);
             pause.pause = true;
             var stop = Schedule.Start(d => { stopped++; return true; }, null, 0.2f, 0);
             Schedule.Stop(stop);
             Schedule.Start(d => { untilFalse++; return untilFalse < 2; }, null, 0.05f, 0);
+            var running = Schedule.Start(d => { ranBeforeStop++; return true; }, null, 0.01f, 0);
+            AppInProcess.Until(() => ranBeforeStop > 0, 5);
+            Looper.Invoke(() => Schedule.Stop(running));
+            int ran = ranBeforeStop;
             System.Threading.Thread.Sleep(600);
+            Assert.Equal(ran, ranBeforeStop);
             Assert.Equal(3, counted);
             Assert.Equal(0, paused);
             Assert.Equal(0, stopped);
@@ -122,13 +128,35 @@ namespace Massage.Tests
                 child.SetValue(MyAbsoluteLayout.LayoutBoundsFlagsProperty, new AbsoluteLayoutFlagsRectangleConverter().ConvertFromInvariantString("N,H,W,N"));
                 child.SetValue(MyAbsoluteLayout.LayoutConstantBoundsProperty, new Rectangle(0, -10, -40, 0));
                 var hidden = new BoxView { IsPlatformEnabled = true, IsVisible = false };
+                var placed = new BoxView { IsPlatformEnabled = true };
+                placed.SetValue(MyAbsoluteLayout.LayoutBoundsProperty, new Rectangle(0.25, 0.5, 10, 10));
+                placed.SetValue(MyAbsoluteLayout.LayoutBoundsFlagsProperty, new AbsoluteLayoutFlagsRectangleConverter().ConvertFromInvariantString("X,Y,N,N"));
                 layout.Children.Add(child);
                 layout.Children.Add(hidden);
+                layout.Children.Add(placed);
                 layout.Layout(new Rectangle(0, 0, 400, 200));
-                return new[] { child.Bounds, hidden.Bounds };
+                return new[] { child.Bounds, hidden.Bounds, placed.Bounds };
             });
             Assert.Equal(new Rectangle(20, 90, 360, 50), bounds[0]);
             Assert.Equal(new Rectangle(0, 0, -1, -1), bounds[1]);
+            Assert.Equal(new Rectangle(100, 100, 10, 10), bounds[2]);
+        }
+
+        [Fact]
+        public void ListPickerStartsADragAgainAfterACancelledOne()
+        {
+            int starts = onMain(() => {
+                var picker = new ListPicker();
+                int n = 0;
+                picker.onItemDragStart += () => n++;
+                var renderer = new Massage.Droid.ListPickerRenderer();
+                renderer.SetElement(picker);
+                foreach (var action in new[] { MotionEventActions.Down, MotionEventActions.Move, MotionEventActions.Cancel,
+                        MotionEventActions.Down, MotionEventActions.Move, MotionEventActions.Up })
+                    renderer.DispatchTouchEvent(new MotionEvent(action, 0, 0));
+                return n;
+            });
+            Assert.Equal(2, starts);
         }
 
         [Fact]

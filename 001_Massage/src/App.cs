@@ -71,6 +71,7 @@ namespace Massage
             {
 				Device.BeginInvokeOnMainThread (() => UserDialogs.Instance.Alert (new AlertConfig()
 				{
+					Title = title,
 					Message = message,
 					OkText = ok,
 					OnAction = onOk
@@ -89,6 +90,7 @@ namespace Massage
             {
 				Device.BeginInvokeOnMainThread ( () => UserDialogs.Instance.Confirm( new ConfirmConfig
 				{
+					Title = title,
 					Message = message,
 					OkText = ok,
 					CancelText = cancel,

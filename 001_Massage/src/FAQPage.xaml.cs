@@ -22,6 +22,7 @@ namespace Massage
 			base.OnAppearing ();
 
 			App.statusBar.SetStatusBar(Color.FromHex("679E84"));
+			ReconnectMode.IsToggled = AppSettingData.setting.UseNewReconnectCode;
 
 			// Reloads the last shown tab; page starts at 0, so the first appearance opens the
 			// manual.
@@ -39,8 +40,8 @@ namespace Massage
 		private void ReturnMainPage (object sender, EventArgs e)
 		{
 			// The switch value is written to the settings on leaving, whether or not the log tab
-			// was opened; GoLog loads it from the settings first, so without that load this would
-			// store the XAML default of false.
+			// was opened; OnAppearing loads it from the settings, so an unopened tab keeps the
+			// stored choice.
 			AppSettingData.setting.UseNewReconnectCode = ReconnectMode.IsToggled;
 
 			this.Navigation.PopAsync (true);

@@ -58,14 +58,11 @@ namespace Massage
             }
             else if(f == AbsoluteLayoutFlags.XProportional)
             {
-                // XProportional multiplies by area.X, the layout's origin offset, not its width.
-                return d * r.X;
+                return d * r.Width;
             }
             else if (f == AbsoluteLayoutFlags.YProportional)
             {
-                // YProportional multiplies by area.Y, so it is zero when the layout is placed at
-                // origin zero.
-                return d * r.Y;
+                return d * r.Height;
             }
             else if (f == AbsoluteLayoutFlags.WidthProportional)
             {

@@ -272,7 +272,7 @@ namespace Massage
             {
                 Debug.Log("ble device lost platform="+ platform + " isActive=" + App.instance.isActive);
                 //被动时断开，以Android下屏幕关闭为例
-                if (AppSettingData.setting.UseNewReconnectCode && platform == 0 && !App.instance.isActive)//Android下屏幕未激活时直接重连
+                if (AppSettingData.setting.UseNewReconnectCode && platform == 1 && !App.instance.isActive)//Android下屏幕未激活时直接重连
                 {
                     isReconnecting = true;
                     currReconnect = new ReconnectDeviceInfo()

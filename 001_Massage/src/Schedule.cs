@@ -41,7 +41,7 @@ namespace Massage {
 			}
 			for (int i = 0; i < scheduleObjects.Count;i++) {
 				ScheduleObject obj = scheduleObjects [i];
-				if ( obj == null)
+				if ( obj == null || obj.needRemove)
 					continue;
 				if (!obj.pause)
 					obj.currTime -= deltaTime;
@@ -57,8 +57,8 @@ namespace Massage {
 					// A false return always ends the entry; with count > 0 it also ends after that
 					// many runs.
 					if (!result || (obj.useCount && obj.count == 0) ) {
-						// Stop only flags the entry; removal happens after the loop so indexes
-						// stay valid during it.
+						// Stop only flags the entry, which is skipped from then on; removal happens
+						// after the loop so indexes stay valid during it.
 						Stop (obj);
 					}
 				}

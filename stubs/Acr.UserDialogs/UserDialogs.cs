@@ -17,6 +17,7 @@ namespace Acr.UserDialogs
 
     public class AlertConfig
     {
+        public string Title { get; set; }
         public string Message { get; set; }
         public string OkText { get; set; }
         public Action OnAction { get; set; }

@@ -14,7 +14,7 @@ namespace Acr.UserDialogs
 
         public virtual IDisposable Alert(AlertConfig config)
         {
-            return Host.ShowDialog(getTopActivity(), null, config.Message, config.OkText, null, ok => { if (config.OnAction != null) config.OnAction(); });
+            return Host.ShowDialog(getTopActivity(), config.Title, config.Message, config.OkText, null, ok => { if (config.OnAction != null) config.OnAction(); });
         }
 
         public virtual IDisposable Confirm(ConfirmConfig config)

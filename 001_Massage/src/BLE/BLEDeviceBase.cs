@@ -31,8 +31,8 @@ namespace Massage.BLE {
 		}
 
 		public void Connect() {
-			// Arms a one-shot timeout of TimeOut seconds (15 by default); if OnConnect has not set
-			// IsConnected by then, the device is failed with TimeOut.
+			// Arms a one-shot timeout of TimeOut seconds (15 by default), which a successful
+			// OnConnect stops; if IsConnected is not set by then, the device is failed with TimeOut.
 			timeout = Schedule.Start (onTimeout, null, TimeOut, 1);
 			// Status changes before ConnectImpl runs, so a subclass that reports success at once
 			// still ends in Connected.
@@ -77,6 +77,7 @@ namespace Massage.BLE {
 		public void OnConnect(BLEDeviceError error) {
 			Debug.Log ("OnConnect  "+error);
 			if (error == BLEDeviceError.None) {
+				Schedule.Stop (timeout);
 				Status = BLEDeviceState.Connected;
 				IsConnected = true;
 			} else {

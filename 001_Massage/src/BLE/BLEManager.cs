@@ -63,9 +63,7 @@ namespace Massage.BLE
 			if (err == BLEDeviceError.None && connectDevices.Contains (device)) {
 				connectDevices.Remove (device);
 			}
-			// device.Status is read here with no null check, so a null device with error Unknown
-			// throws.
-			if( err == BLEDeviceError.Unknown && device.Status == BLEDeviceState.Lost && connectDevices.Contains(device) ){
+			if( err == BLEDeviceError.Unknown && device != null && device.Status == BLEDeviceState.Lost && connectDevices.Contains(device) ){
 				connectDevices.Remove (device);
 			}
 			if (onDeviceDisconnect != null) {

@@ -370,9 +370,8 @@ namespace Massage.Droid
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-            // data can be null when an activity returns with no result intent, and this line would
-            // then throw.
-            Debug.Log(data.Action);
+            // data is null when an activity returns with no result intent.
+            Debug.Log(data?.Action);
         }
 
         public void OnLeScan(BluetoothDevice device, int rssi, byte[] scanRecord)

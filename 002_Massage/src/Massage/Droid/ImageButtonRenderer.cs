@@ -21,6 +21,7 @@ namespace Massage.Droid
     protected override void OnElementChanged(ElementChangedEventArgs<ImageButton> e)
     {
       base.OnElementChanged(e);
+      if (e.OldElement != null) return;
 
       Touch += (object sender, TouchEventArgs te) => {
         if (te.Event.Action == MotionEventActions.Down) {

@@ -29,6 +29,7 @@ namespace Massage.Droid
     protected override void OnElementChanged(ElementChangedEventArgs<ListPicker> e)
     {
       base.OnElementChanged(e);
+      if (e.OldElement != null) return;
 
       Touch += (object sender, TouchEventArgs te) => {
         Rectangle suspectedBounds = new Rectangle(te.Event.GetX() / Resources.DisplayMetrics.Density,
@@ -41,7 +42,7 @@ namespace Massage.Droid
         }
 
         if (te.Event.Action == MotionEventActions.Move) {
-          // StartDrag runs only on the first move of a gesture; move is reset on Up.
+          // StartDrag runs only on the first move of a gesture; move is reset on Up or Cancel.
           if (!move)
             Element.StartDrag();
           // Drag gets the change since the previous event in Forms units, not the total since
@@ -70,6 +71,7 @@ namespace Massage.Droid
         }
 
         if (te.Event.Action == MotionEventActions.Cancel) {
+          move = false;
           Element.EndDrag();
         }
       };
