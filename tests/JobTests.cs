@@ -30,7 +30,7 @@ namespace Massage.Tests
         {
             phone.ScreenWith("Pad1@TouchRob");
                 phone.Do("tap \"Pad1@TouchRob\"");
-            phone.WaitFor("OnConnect  Success");
+            phone.WaitFor("OnConnect  None");
             phone.Do("back", "wait 0.5");
         }
 
@@ -101,7 +101,7 @@ namespace Massage.Tests
                 phone.ScreenWith("Pad1@TouchRob");
                 phone.Do("tap \"Pad1@TouchRob\"");
                 Shows("\"Connecting\"", phone.Screen());
-                phone.WaitFor("OnConnect  Success");
+                phone.WaitFor("OnConnect  None");
                 var screen = phone.ScreenWith("Battery 80%");
                 Shows("- \"Connected\"\n  - image=icon_torrilio.png\n  - \"Pad1@TouchRob\"\n  - \"Battery 80%\"\n  - image=icon_tick.png", screen);
                 Shows("Result \"Connected\"", screen);
@@ -118,7 +118,7 @@ namespace Massage.Tests
             using (var phone = new Phone()) {
                 phone.ScreenWith("Pad1@TouchRob");
                 phone.Do("tap \"Pad1@TouchRob\"");
-                phone.WaitFor("OnConnect  Success");
+                phone.WaitFor("OnConnect  None");
                 phone.Do("tap \"Pad2@TouchRob\"");
                 var screen = phone.ScreenWith("Battery 65%");
                 Shows("- \"Connected\"\n  - image=icon_torrilio.png\n  - \"Pad2@TouchRob\"", screen);
@@ -135,7 +135,7 @@ namespace Massage.Tests
                 phone.WaitFor("OnConnect  TimeOut", 20);
                 phone.WaitFor("[dialog] Connection timed out: \"Please check that the device is switched on and nearby\" [Retry] [Cancel]");
                 phone.Do("pad 1 near", "ok");
-                phone.WaitFor("OnConnect  Success");
+                phone.WaitFor("OnConnect  None");
             }
         }
 

@@ -271,14 +271,14 @@ namespace Massage
             {
                 return;
             }
-			if (error == BLEDeviceError.Success) {
+			if (error == BLEDeviceError.None) {
 					Device.BeginInvokeOnMainThread(delegate {
 						DeviceList.updateItem();
                         showSuccess(true);
                     });
 			} else if(error == BLEDeviceError.TimeOut){
 				// Accepting retries doDeviceAction, which connects again because the device is not
-				// connected. Errors other than Success and TimeOut are not shown.
+				// connected. Errors other than None and TimeOut are not shown.
 				UserDialogs.Instance.Confirm(new ConfirmConfig
 					{
 						Title = Resx.Resources.Device_Timeout,

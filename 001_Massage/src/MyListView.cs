@@ -437,7 +437,7 @@ namespace Massage
 		{
 			// Value must be a BLEDeviceState; other types throw on the cast.
 			var status = (BLEDeviceState)value;
-			if (status == BLEDeviceState.NotConnected) {
+			if (status == BLEDeviceState.Ready) {
 				return Resx.Resources.Device_NotConnect;
 			} else if (status == BLEDeviceState.Connecting) {
 				return Resx.Resources.Device_Connecting;

@@ -228,7 +228,7 @@ namespace Massage
 
         private void OnBLEConnect(BLE.BLEManager<MassageDevice> manager, BLEDeviceBase device, BLEDeviceError err)
         {
-            if (err != BLEDeviceError.Success)
+            if (err != BLEDeviceError.None)
             {
                 // Screen-lock reconnect path: a failed connect is retried at once until
                 // currReconnect.endTime, because no dialog can be shown while the screen is
@@ -344,7 +344,7 @@ namespace Massage
 
         /// <summary>
         /// Polling step for a reconnect. Returns true to keep polling and false to stop. Branch
-        /// order matters: a connected device wins first, then Lost and Unknown states keep
+        /// order matters: a connected device wins first, then Lost and Ready states keep
         /// retrying, and the timeout check is only reached for any other state.
         /// </summary>
         private bool doReconnect(object d)
@@ -367,7 +367,7 @@ namespace Massage
                 return true;
             }
             
-            if (!device.IsConnected && device.Status == BLEDeviceState.Unknown)
+            if (!device.IsConnected && device.Status == BLEDeviceState.Ready)
             {
                 Debug.Log("reconnect fail, try again  " + device);
                 // On platform 0 Connect is called from the polling thread; on platform 1 it is

@@ -8,10 +8,7 @@ namespace Massage.BLE
         Unknown = -1,
         None = 0,
         TimeOut,
-        BTDisable,
-        Success = None,
-        Successed = None,
-        Unknow = Unknown
+        BTDisable
     }
 
     /// <summary>
@@ -23,10 +20,7 @@ namespace Massage.BLE
         Connecting,
         Connected,
         Lost,
-        Disconnecting,
-        Unknown = Ready,
-        NotConnected = Ready,
-        Unconnected = Ready
+        Disconnecting
     }
 
     /// <summary>

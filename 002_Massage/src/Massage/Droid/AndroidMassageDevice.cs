@@ -164,8 +164,8 @@ namespace Massage.Droid
                 // Closing frees the GATT client, and the app reports the disconnect itself because
                 // no state callback is expected after Close.
                 this.gatt.Close();
-                this.OnDisconnect(BLEDeviceError.Successed);
-                this.bleManager.onDeviceDisconnect(this.bleManager, this, BLEDeviceError.Successed);
+                this.OnDisconnect(BLEDeviceError.None);
+                this.bleManager.onDeviceDisconnect(this.bleManager, this, BLEDeviceError.None);
             }
             this.descriptorQueue.Clear();
             this.characteristicQueue.Clear();
@@ -208,14 +208,14 @@ namespace Massage.Droid
             // or repeated Connected events do not re-run service discovery.
             if (this.Status == BLEDeviceState.Connecting && status == GattStatus.Success && newState == ProfileState.Connected)
             {
-                bleManager.OnDeviceConnect(this, BLEDeviceError.Successed);
+                bleManager.OnDeviceConnect(this, BLEDeviceError.None);
                 this.gatt.DiscoverServices();
             }
             else if (status == GattStatus.Failure)
             {
                 if (newState == ProfileState.Connected || newState == ProfileState.Connecting)
                 {
-                    bleManager.OnDeviceConnect(this, BLEDeviceError.Unknow);
+                    bleManager.OnDeviceConnect(this, BLEDeviceError.Unknown);
                     return;
                 }
             }
@@ -224,13 +224,13 @@ namespace Massage.Droid
             {
 
                 int iStatus = (int)status;
-                if (this.Status == BLEDeviceState.Unconnected)
+                if (this.Status == BLEDeviceState.Ready)
                 {
-                    // Status 22 with a disconnect, seen while already Unconnected, is still
+                    // Status 22 with a disconnect, seen while already Ready, is still
                     // reported as a clean disconnect.
                     if (status == GattStatus.Success || iStatus == 22)
                     {
-                        bleManager.OnDeviceDisconnect(this, BLEDeviceError.Successed);
+                        bleManager.OnDeviceDisconnect(this, BLEDeviceError.None);
                         return;
                     }
                 }
@@ -242,7 +242,7 @@ namespace Massage.Droid
                 else if (this.Status == BLEDeviceState.Connected)
                 {
                     // A drop while Connected is reported to the manager as an unknown error.
-                    bleManager.OnDeviceDisconnect(this, BLEDeviceError.Unknow);
+                    bleManager.OnDeviceDisconnect(this, BLEDeviceError.Unknown);
                 }
             }
         }
