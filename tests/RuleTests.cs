@@ -67,7 +67,7 @@ namespace Massage.Tests
         {
             var device = new CountingDevice();
             var listener = new Listener();
-            device.massgeListener = listener;
+            device.massageListener = listener;
             device.Mode = 2;
             Assert.Equal(0, device.changes);
 

@@ -185,9 +185,9 @@ namespace Massage
 			doAlarm(alarmType, alarmMessage, true);
         }
 
-		void doAlarm(string alarmType, string alramMessage, bool tapped)
+		void doAlarm(string alarmType, string alarmMessage, bool tapped)
         {
-			Debug.Log(alarmType + "   " + alramMessage + "   " + tapped);
+			Debug.Log(alarmType + "   " + alarmMessage + "   " + tapped);
         }
 
 	}

@@ -6,8 +6,8 @@ namespace Massage
     public interface IAlarmListener
     {
         // アラーム通知
-        void OnAlarm(string alarmType, string alramMessage);
+        void OnAlarm(string alarmType, string alarmMessage);
         // 通知タップ時
-        void OnAlarmTapped(string alarmType, string alramMessage);
+        void OnAlarmTapped(string alarmType, string alarmMessage);
     }
 }

@@ -138,7 +138,7 @@ namespace Massage
 			// Header is half a row tall, e.g. 25 for the default CellHeight of 50.
 			var cell = new ContentView { BackgroundColor = Color.White, HeightRequest = CellHeight / 2 };
 			var box = new RelativeLayout ();
-			var lable = new Label{ Text = s, TextColor = Color.Silver, FontSize = 14, BackgroundColor = Color.Transparent ,HorizontalTextAlignment=TextAlignment.Start,VerticalTextAlignment=TextAlignment.Start};
+			var label = new Label{ Text = s, TextColor = Color.Silver, FontSize = 14, BackgroundColor = Color.Transparent ,HorizontalTextAlignment=TextAlignment.Start,VerticalTextAlignment=TextAlignment.Start};
 			
 			box.Children.Add (new BoxView { Color = lineColor },
 			                  Constraint.RelativeToParent ((parent) => {
@@ -157,7 +157,7 @@ namespace Massage
 			}));
 
 			
-			box.Children.Add (lable,
+			box.Children.Add (label,
 			                   Constraint.RelativeToParent ((parent) => {
 				return 0;
 			}),
@@ -188,9 +188,9 @@ namespace Massage
 			var box = new RelativeLayout ();
 			box.HeightRequest = CellHeight;
 			box.BackgroundColor = Color.White;
-			var itemCLick = new ItemClickHelper (device, this.OnItemButtonClick);
+			var itemClick = new ItemClickHelper (device, this.OnItemButtonClick);
 			box.GestureRecognizers.Add (new TapGestureRecognizer (
-				(sender, arg2) => itemCLick.onItemClick (sender, arg2)
+				(sender, arg2) => itemClick.onItemClick (sender, arg2)
 			));
 				
 			// Labels and images are InputTransparent so taps reach the tap recognizer on the row.

@@ -25,7 +25,7 @@ namespace Massage
         private bool isReconnecting = false;
         private ReconnectDeviceInfo currReconnect = null;
         private bool isShow = false;
-        public static bool BLEalreayActive = false;
+        public static bool BLEalreadyActive = false;
         public static NewMainPage instance;
 
         private string[] htmls = new string[]{
@@ -124,7 +124,7 @@ namespace Massage
             SendActivity.IsVisible = false;
             // On platform 1 the flag starts from the manager's current state; elsewhere it starts
             // false until a state change reports Bluetooth enabled.
-            BLEalreayActive = Xamarin.Forms.Device.OnPlatform(false, manager.isEnable, false);
+            BLEalreadyActive = Xamarin.Forms.Device.OnPlatform(false, manager.isEnable, false);
 
             deviceList = new DeviceListPage(manager);
             faq = new FAQPage();
@@ -423,13 +423,13 @@ namespace Massage
         private void onBLEManagerChanged(BLEManager<MassageDevice> manager)
         {
             // When Bluetooth is turned off, any running session is stopped. The enable prompt is
-            // shown only if Bluetooth had been seen on at least once (BLEalreayActive), and only
+            // shown only if Bluetooth had been seen on at least once (BLEalreadyActive), and only
             // while the app is active.
             if (!manager.isEnable)
             {
                 if (isWorking)
                     StopMassage();
-                if (!BLEalreayActive)
+                if (!BLEalreadyActive)
                     return;
                 Action callback = delegate
                 {
@@ -461,7 +461,7 @@ namespace Massage
                         Xamarin.Forms.Device.BeginInvokeOnMainThread(callback);
                 }
             }else{
-                BLEalreayActive = true;
+                BLEalreadyActive = true;
             }
         }
 

@@ -15,7 +15,7 @@ namespace Massage.BLE {
 		string _deviceName = string.Empty;
 		int _rssi;
 		string _uuid = string.Empty;
-		int _timeOUt = 15;
+		int _timeOut = 15;
 
 		Schedule.ScheduleObject timeout;
 
@@ -173,10 +173,10 @@ namespace Massage.BLE {
 
 		public int TimeOut {
 			get {
-				return _timeOUt;
+				return _timeOut;
 			}
 			protected set {
-				_timeOUt = value;
+				_timeOut = value;
 				OnPropertyChanged ("TimeOut");
 			}
 		}

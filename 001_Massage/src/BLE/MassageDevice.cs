@@ -23,7 +23,7 @@ namespace Massage.BLE {
 		protected Schedule.ScheduleObject timerHandler;
 		protected Schedule.ScheduleObject tickHandle;
 
-		public MassageListener massgeListener;
+		public MassageListener massageListener;
 
 		private int _mode;
 		private int _level;
@@ -122,8 +122,8 @@ namespace Massage.BLE {
 
 		public void Stop() {
 			if (IsWorking) {
-				if (massgeListener != null) {
-					massgeListener.OnStop (this);
+				if (massageListener != null) {
+					massageListener.OnStop (this);
 				}
 				doStop ();
 				IsWorking = false;
@@ -131,8 +131,8 @@ namespace Massage.BLE {
 		}
 
 		void onStart() {
-			if (massgeListener != null) {
-				massgeListener.OnStart (this);
+			if (massageListener != null) {
+				massageListener.OnStart (this);
 			}
 			IsWorking = true;
 		}

@@ -73,19 +73,19 @@ namespace Massage.Droid
             }
         }
 
-        private MainActivity manager;
+        private MainActivity mainActivity;
         private BluetoothDevice device;
         private Context context;
         private BluetoothGatt gatt = null;
         private AndroidBleManager bleManager;
 
         private GattCallback gattCallback = null;
-        private static string betteryServiceUUID = "00002a19-0000-1000-8000-00805f9b34fb";
+        private static string batteryUUID = "00002a19-0000-1000-8000-00805f9b34fb";
         private static string massageUUID = "0000fff6-0000-1000-8000-00805f9b34fb";
 
-        public AndroidMassageDevice(MainActivity manager, BluetoothDevice device, int rssi, byte[] scanRecord, Context context, AndroidBleManager bleManager)
+        public AndroidMassageDevice(MainActivity mainActivity, BluetoothDevice device, int rssi, byte[] scanRecord, Context context, AndroidBleManager bleManager)
         {
-            this.manager = manager;
+            this.mainActivity = mainActivity;
             this.device = device;
             this.context = context;
             this.bleManager = bleManager;
@@ -266,7 +266,7 @@ namespace Massage.Droid
             // characteristic has not been found.
             if (characteristic.Uuid == this.batteryCharacteristic.Uuid)
             {
-                this.onBetteryUpdate(this.batteryCharacteristic);
+                this.onBatteryUpdate(this.batteryCharacteristic);
             }
 
             if (this.descriptorQueue.Count != 0)
@@ -349,7 +349,7 @@ namespace Massage.Droid
 
         }
 
-        private void onBetteryUpdate(BluetoothGattCharacteristic characteristic)
+        private void onBatteryUpdate(BluetoothGattCharacteristic characteristic)
         {
             try
             {
@@ -375,7 +375,7 @@ namespace Massage.Droid
                 {
                     string uuid = characteristic.Uuid.ToString().ToLower();
 
-                    if (uuid == betteryServiceUUID)
+                    if (uuid == batteryUUID)
                     {
                         this.batteryCharacteristic = characteristic;
                         this.ReadCharacteristic(this.batteryCharacteristic);
@@ -453,16 +453,16 @@ namespace Massage.Droid
             {
                 // Finds any earlier entry for the same characteristic and descriptor and
                 // overwrites it, so at most one pending operation is kept for each pair.
-                GattDescriptorQueueItem agdqitem = this.descriptorQueue.Find(obj => obj.characteristic == c && obj.uuid == uuid);
-                if (agdqitem == null)
+                GattDescriptorQueueItem queueItem = this.descriptorQueue.Find(obj => obj.characteristic == c && obj.uuid == uuid);
+                if (queueItem == null)
                 {
-                    agdqitem = new GattDescriptorQueueItem();
-                    this.descriptorQueue.Add(agdqitem);
+                    queueItem = new GattDescriptorQueueItem();
+                    this.descriptorQueue.Add(queueItem);
                 }
-                agdqitem.characteristic = c;
-                agdqitem.uuid = uuid;
-                agdqitem.value = null;
-                agdqitem.write = false;
+                queueItem.characteristic = c;
+                queueItem.uuid = uuid;
+                queueItem.value = null;
+                queueItem.write = false;
             }
             Debug.Log("ReadDescriptor   " + uuid + "    " + isSuccess);
         }
@@ -496,17 +496,17 @@ namespace Massage.Droid
 
                 if (!isSuccess)
                 {
-                    GattDescriptorQueueItem agdqitem = this.descriptorQueue.Find(obj => obj.characteristic == c && obj.uuid == uuid);
-                    if (agdqitem == null)
+                    GattDescriptorQueueItem queueItem = this.descriptorQueue.Find(obj => obj.characteristic == c && obj.uuid == uuid);
+                    if (queueItem == null)
                     {
-                        agdqitem = new GattDescriptorQueueItem();
-                        this.descriptorQueue.Add(agdqitem);
+                        queueItem = new GattDescriptorQueueItem();
+                        this.descriptorQueue.Add(queueItem);
                     }
 
-                    agdqitem.characteristic = c;
-                    agdqitem.uuid = uuid;
-                    agdqitem.value = b;
-                    agdqitem.write = true;
+                    queueItem.characteristic = c;
+                    queueItem.uuid = uuid;
+                    queueItem.value = b;
+                    queueItem.write = true;
                 }
                 Debug.Log("WriteDescriptor   " + descriptor.Uuid + "    " + isSuccess);
             }

@@ -134,10 +134,10 @@ namespace Massage.Droid
         time = time.AddDays(1);
       TimeSpan ts = time.Subtract(now);
 
-      long ticks = (long)ts.TotalMilliseconds;
+      long delay = (long)ts.TotalMilliseconds;
       // The delay is added to elapsed realtime, so wall-clock changes after scheduling do not move
       // the alarm, and the alarm wakes the device.
-      am.Set(AlarmType.ElapsedRealtimeWakeup, Android.OS.SystemClock.ElapsedRealtime() + ticks, pt);
+      am.Set(AlarmType.ElapsedRealtimeWakeup, Android.OS.SystemClock.ElapsedRealtime() + delay, pt);
     }
 
     //Repeating
@@ -158,10 +158,10 @@ namespace Massage.Droid
         time = time.AddDays(1);
       TimeSpan ts = time.Subtract(now);
 
-      long ticks = (long)ts.TotalMilliseconds;
+      long delay = (long)ts.TotalMilliseconds;
       // The interval is rep in milliseconds; a one-day rep gives 86400000.
       long interval = (long)rep.TotalMilliseconds;
-      am.SetRepeating(AlarmType.ElapsedRealtimeWakeup, Android.OS.SystemClock.ElapsedRealtime() + ticks, interval, pt);
+      am.SetRepeating(AlarmType.ElapsedRealtimeWakeup, Android.OS.SystemClock.ElapsedRealtime() + delay, interval, pt);
     }
 
     public void cancelRepeatingAlarm(int id)
