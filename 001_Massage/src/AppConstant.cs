@@ -24,7 +24,7 @@ namespace Massage
 			}
 			else
 			{
-				statusBar.Height = (double)Device.OnPlatform<double>(20, 0, 0);
+				statusBar.Height = Device.OnPlatform<double>(20, 0, 0);
 				clientArea.Y = statusBar.Height;
 				// Negative height shrinks the proportional client area by the status bar height,
 				// keeping its bottom edge on the screen bottom.

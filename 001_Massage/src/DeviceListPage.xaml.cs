@@ -128,7 +128,6 @@ namespace Massage
 				d.Disconnect();
 			} else {
 				//连接
-                var page = NewMainPage.instance;
                 // Only one device stays connected: every other connected device is stopped and
                 // disconnected before this one connects.
                 StopAndDisconnectExcept(d);

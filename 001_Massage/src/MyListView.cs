@@ -126,11 +126,10 @@ namespace Massage
 
 		View CreateSpace()
 		{
-			var s=new ContentView {
+			return new ContentView {
 				HeightRequest=CellHeight,
 				BackgroundColor=Color.Transparent
 			};
-			return s;
 		}
 		
 		View CreateGroup (string s)

@@ -48,8 +48,7 @@ namespace Massage {
 				// Overshoot is carried into the next period: interval 1 with currTime -0.03
 				// becomes 0.97.
 				if (obj.currTime <= 0) {					
-					bool result = false;
-					result = obj.function (obj.data);
+					bool result = obj.function (obj.data);
 					// Each entry fires at most once per tick even if the tick is longer than its
 					// interval.
 					obj.currTime = obj.interval + obj.currTime;

@@ -50,7 +50,7 @@ namespace Massage.BLE
 			if(device!=null)
 				device.OnConnect (err);
 			if (onDeviceConnect != null) {
-				onDeviceConnect ((BLEManager<T>)this, device, err);
+				onDeviceConnect (this, device, err);
 			}
 		}
 
@@ -67,7 +67,7 @@ namespace Massage.BLE
 				connectDevices.Remove (device);
 			}
 			if (onDeviceDisconnect != null) {
-				onDeviceDisconnect ((BLEManager<T>)this, device, err);
+				onDeviceDisconnect (this, device, err);
 			}
 		}
 		public void OnDeviceFound(T d) {

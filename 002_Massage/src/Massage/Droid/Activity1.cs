@@ -86,8 +86,7 @@ namespace Massage.Droid
 
             // Control is assumed to be present once the base handler returns. Turning off all-caps
             // keeps button text in the case given in Forms.
-            var button = (Android.Widget.Button)base.Control;
-            button.SetAllCaps(false);
+            Control.SetAllCaps(false);
         }
     }
         
@@ -227,13 +226,11 @@ namespace Massage.Droid
 
         public string Load(string file)
         {
-            string pingfangURL = String.Empty;
             var assets = Forms.Context.Assets;
             using (System.IO.StreamReader sr = new System.IO.StreamReader(assets.Open(file)))
             {
-                pingfangURL = sr.ReadToEnd();
+                return sr.ReadToEnd();
             }
-            return pingfangURL;
         }
     }
 
@@ -309,7 +306,7 @@ namespace Massage.Droid
 
         public void SetStatusBar(Xamarin.Forms.Color color)
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.Lollipop)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
             {
                 Window.SetStatusBarColor(color.ToAndroid());
             }
@@ -486,11 +483,11 @@ namespace Massage.Droid
             // API levels 19 and 20 use the legacy adapter scan with this activity as the callback;
             // 21 and above use BluetoothLeScanner. Below 19 neither branch runs, so isScanning
             // keeps its previous value and no scan starts.
-            if((int)Android.OS.Build.VERSION.SdkInt >= 19 && (int)Android.OS.Build.VERSION.SdkInt < 21)
+            if(Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat && Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
             {
                 isScanning = adapter.StartLeScan(mainActivity);
             }
-            else if((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            else if(Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 // The callback is created once and reused, because StopScan must receive the same
                 // instance that StartScan registered.
@@ -516,11 +513,11 @@ namespace Massage.Droid
         {
             if(isScanning)
             {
-                if ((int)Android.OS.Build.VERSION.SdkInt < 21 && (int)Android.OS.Build.VERSION.SdkInt >= 19)
+                if (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.Lollipop && Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
                 {
                     adapter.StopLeScan(mainActivity);
                 }
-                else if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+                else if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
                     adapter.BluetoothLeScanner.StopScan(scanCallback);
                 }

@@ -20,8 +20,8 @@ namespace Massage.Droid
 
       base.OnCreate(bundle);
 
-      if ((int)Build.VERSION.SdkInt >= 21) {
-      } else if ((int)Build.VERSION.SdkInt >= 19) {
+      if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop) {
+      } else if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat) {
       }
 
       // Only the task root starts the main screen; a splash opened on top of an existing task just
